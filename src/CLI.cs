@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using DalSoft.RestClient;
-using DevialetIpControl;
+using static slacmdr.DevialetIpControl;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

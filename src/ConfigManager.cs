@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using DevialetIpControl;
+using static slacmdr.DevialetIpControl;
 
 namespace slacmdr
 {
