@@ -55,13 +55,13 @@ namespace slacmdr
                 string ip = args[1];
                 string ns = args[2];
                 string command = args[3]; 
-                AsyncConsoleWork("-runacomand", ip, ns, command);
+                await AsyncConsoleWork("-runacomand", ip, ns, command);
                 return 0;
             }
             else if ( args[0].ToString().ToLower() == "-discover")
             {
                 ConsoleHelper.WriteLineDebug("Discover Started");
-                AsyncConsoleWork("-discover","","","");
+                await AsyncConsoleWork("-discover","","","");
                 return 0;
             }
             else if ( args[0].ToString().ToLower() == "-connect" )
@@ -69,7 +69,7 @@ namespace slacmdr
                 // -connect without exactly one IP argument returns 0 without doing anything.
                 if (args.Length == 2)
                 {
-                    AsyncConsoleWork("-connect", args[1], "", "");
+                    await AsyncConsoleWork("-connect", args[1], "", "");
                 }
                 return 0;
             }
@@ -84,7 +84,7 @@ namespace slacmdr
                 string ip = args[1];
                 string ns = args[2];
                 string command = args[3];
-                AsyncConsoleWork("-runacomand", ip, ns, command);
+                await AsyncConsoleWork("-runacomand", ip, ns, command);
                 return 0;
             }            
             else if ( (args.Length == 3) && (args[2].ToString().ToLower() == "-pause") )
@@ -548,7 +548,7 @@ namespace slacmdr
         /// The switch keys must match the literals passed from Main, and an unknown type does
         /// nothing.
         /// </summary>
-        static async void AsyncConsoleWork(string type, string IP = "", string RNS = "", string Operation = "")
+        static async Task AsyncConsoleWork(string type, string IP = "", string RNS = "", string Operation = "")
         {
             switch (type)
             {

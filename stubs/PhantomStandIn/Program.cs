@@ -1,13 +1,16 @@
 // Stand-in for a Devialet speaker's IP Control API, so that every slacmdr command has a peer.
 // It listens on http://ADDRESS:80/ (ADDRESS from the first argument, default 127.0.0.1), keeps
 // three sources on two devices, the current source, playing and mute state and the volume in
-// memory, and prints one line per request it serves.
+// memory, and prints one line per request it serves. Over mDNS it advertises itself as
+// "<NAME>-ipcontrol" of _http._tcp (NAME from the second argument, default "Living room") with
+// the TXT pairs of an IP Control host.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using Makaretu.Dns;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -33,7 +36,13 @@ namespace PhantomStandIn
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://{address}:80/");
             listener.Start();
-            Console.WriteLine($"PhantomStandIn listening on http://{address}:80/");
+            var profile = new ServiceProfile($"{(args.Length > 1 ? args[1] : "Living room")}-ipcontrol", "_http._tcp", 80, new[] { IPAddress.Parse(address) });
+            profile.AddProperty("manufacturer", "Devialet");
+            profile.AddProperty("ipControlVersion", "1");
+            profile.AddProperty("path", "/ipcontrol/v1");
+            var discovery = new ServiceDiscovery();
+            discovery.Advertise(profile);
+            Console.WriteLine($"PhantomStandIn listening on http://{address}:80/ as {profile.FullyQualifiedName}");
             while (true)
             {
                 var context = listener.GetContext();
