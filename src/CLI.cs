@@ -19,8 +19,8 @@ namespace slacmdr
         /// </summary>
         private static List<Source>? _lastFetchedSources;
         /// <summary>
-        /// Runs the prompt loop until "exit" or "quit". IpAddress and the namespace ns are session
-        /// state, and each command passes them to Program.
+        /// Runs the prompt loop until "exit", "quit", Enter or end of input. IpAddress and the
+        /// namespace ns are session state, and each command passes them to Program.
         /// </summary>
         public static void CLIMain(string IpAddress)
         {
@@ -30,8 +30,9 @@ namespace slacmdr
             {
 
                 input = GetInput();
-                // GetInput never returns null; end of input comes back as an empty string.
-                if (input == null || input == "exit" || input == "quit")
+                // GetInput never returns null; Enter and end of input come back as an empty
+                // string, which quits as "exit" does.
+                if (input == "" || input == "exit" || input == "quit")
                 {
                     running = false;
                     Console.WriteLine("sla>=> Shutting Down");
@@ -227,7 +228,9 @@ namespace slacmdr
                                             displayName = mapped;
                                         }
 
-                                        var srcType = source.Type ?? "(unknown)";
+                                        // A friendly name set with "config source" shows in place of the type.
+                                        var friendlyName = deviceMap_sources?.GetValueOrDefault(source.SourceId)?.FriendlyName;
+                                        var srcType = !string.IsNullOrWhiteSpace(friendlyName) ? friendlyName : source.Type ?? "(unknown)";
                                         var srcId = source.SourceId ?? "(unknown)";
 
                                         ConsoleHelper.WriteLineReturn($"sla:>({count}) :{srcType} ->[{srcId}]<- on  {displayName}");
@@ -275,13 +278,13 @@ namespace slacmdr
                             if (int.TryParse(input_vol_arrays[1], out n))
                             {
                                 Console.WriteLine(n);
+                                Console.WriteLine("volume: " + n.ToString());
+                                Program.OnSetVolume(IpAddress, ns, n).GetAwaiter().GetResult();
                             }
                             else
                             {
                                 Console.WriteLine("Could not be parsed.");
                             }
-                            Console.WriteLine("volume: " + n.ToString());
-                            Program.OnSetVolume(IpAddress, ns, n).GetAwaiter().GetResult();
                         }
                         break;
                     case "cls": // Clears the screen
@@ -703,7 +706,7 @@ namespace slacmdr
 
         /// <summary>
         /// The result is trimmed and lower-cased. End of input comes back as "", which the main
-        /// loop passes on to the default case.
+        /// loop treats as exit.
         /// </summary>
         private static string GetInput()
         {

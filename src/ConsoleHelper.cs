@@ -56,7 +56,7 @@ namespace slacmdr
 
         public static void WriteLineHttp(string message)
         {
-            if (Config.EnableDebugOutput)
+            if (Config.EnableVerboseLogging)
             {
                 Console.WriteLine(message);
             }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -77,12 +76,7 @@ namespace slacmdr.Tests
         [Fact]
         public void NoArgumentsPrintsUsageAndWaitsForAKey()
         {
-            // Console.ReadKey needs a terminal, which script provides.
-            var info = new ProcessStartInfo("script") { WorkingDirectory = _slacmdr.WorkDir, RedirectStandardInput = true, RedirectStandardOutput = true };
-            info.ArgumentList.Add("-qec");
-            info.ArgumentList.Add("dotnet " + Path.Combine(Slacmdr.Root, "src/bin/Debug/net8.0/slacmdr.dll"));
-            info.ArgumentList.Add("/dev/null");
-            using var process = Process.Start(info)!;
+            using var process = _slacmdr.Terminal();
             string? line;
             while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("Press any key to exit"))
             {

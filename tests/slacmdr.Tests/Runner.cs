@@ -36,10 +36,28 @@ namespace slacmdr.Tests
                 process.StandardInput.Write(input);
             }
             process.StandardInput.Close();
+            var output = process.StandardOutput.ReadToEndAsync();
             var error = process.StandardError.ReadToEndAsync();
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000), "slacmdr did not end");
-            return (process.ExitCode, output + error.Result);
+            if (!process.WaitForExit(30000))
+            {
+                process.Kill(true);
+                Assert.Fail("slacmdr did not end");
+            }
+            return (process.ExitCode, output.Result + error.Result);
+        }
+
+        /// <summary>
+        /// Starts slacmdr under script, which gives it a terminal: Console.ReadKey, colours and
+        /// clearing need one.
+        /// </summary>
+        public Process Terminal(params string[] args)
+        {
+            var info = new ProcessStartInfo("script") { WorkingDirectory = WorkDir, RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.ArgumentList.Add("-qec");
+            info.ArgumentList.Add("dotnet " + Path.Combine(Root, "src/bin/Debug/net8.0/slacmdr.dll") + " " + string.Join(" ", args));
+            info.ArgumentList.Add("/dev/null");
+            info.Environment["TERM"] = "xterm";
+            return Process.Start(info)!;
         }
 
         private static string FindRoot()
@@ -77,13 +95,13 @@ namespace slacmdr.Tests
                 {
                     _log.Add(e.Data ?? "");
                 }
-                if (e.Data?.Contains("listening") == true)
+                if (e.Data == null || e.Data.Contains("listening"))
                 {
                     listening.Set();
                 }
             };
             _process.BeginOutputReadLine();
-            if (!listening.Wait(30000))
+            if (!listening.Wait(30000) || _process.HasExited)
             {
                 Dispose();
                 Assert.Fail("the stand-in did not start");
