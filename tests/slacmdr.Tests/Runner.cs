@@ -106,7 +106,10 @@ namespace slacmdr.Tests
                 Dispose();
                 Assert.Fail("the stand-in did not start");
             }
-            _log.Clear();
+            lock (_log)
+            {
+                _log.Clear();
+            }
         }
 
         private readonly List<string> _log = new();
@@ -117,16 +120,19 @@ namespace slacmdr.Tests
         /// </summary>
         public List<string> Requests()
         {
-            Http.GetStringAsync("http://127.0.0.1/ipcontrol/v1/marker").ContinueWith(t => t.Exception).Wait();
-            for (int i = 0; i < 100 && !_log.Any(l => l.Contains("/marker")); i++)
+            Http.GetAsync("http://127.0.0.1/ipcontrol/v1/marker").Result.Dispose();
+            for (int i = 0; ; i++)
             {
+                lock (_log)
+                {
+                    if (_log.Exists(l => l.Contains("/marker")) || i == 100)
+                    {
+                        var served = _log.TakeWhile(l => !l.Contains("/marker")).ToList();
+                        _log.Clear();
+                        return served;
+                    }
+                }
                 Thread.Sleep(50);
-            }
-            lock (_log)
-            {
-                var served = _log.TakeWhile(l => !l.Contains("/marker")).ToList();
-                _log.Clear();
-                return served;
             }
         }
 
