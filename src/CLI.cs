@@ -251,7 +251,7 @@ namespace slacmdr
                         }
                         break;
                     case "pla": case "ps": case "playsource": // PlaySource <sourceId>
-                        var id = input.Split(" ")[1];
+                        var id = input.Split(" ").ElementAtOrDefault(1) ?? "";
                         Program.OnPlaySource(IpAddress, ns, id).GetAwaiter().GetResult();
                         break;
                     case "play": case "pl": // Play selected Source

@@ -81,9 +81,9 @@ namespace slacmdr
             }     
             else if ((args.Length == 1) && (args[0].ToLower() == "-command"))
             {       
-                string ip = args[1];
-                string ns = args[2];
-                string command = args[3];
+                string ip = args.ElementAtOrDefault(1) ?? "";
+                string ns = args.ElementAtOrDefault(2) ?? "";
+                string command = args.ElementAtOrDefault(3) ?? "";
                 await AsyncConsoleWork("-runacomand", ip, ns, command);
                 return 0;
             }            

@@ -108,6 +108,8 @@ namespace slacmdr.Tests
             Assert.Equal(StandIn.AirPlay, standIn.CurrentSource);
             Console($"playsource {StandIn.Optical}\n");
             Assert.Equal(StandIn.Optical, standIn.CurrentSource);
+            Assert.Contains("sla:>no match found", Console("ps\n"));
+            Assert.Equal(StandIn.Optical, standIn.CurrentSource);
         }
 
         [Fact]

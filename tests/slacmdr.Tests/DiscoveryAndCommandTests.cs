@@ -34,8 +34,11 @@ namespace slacmdr.Tests
             Assert.Contains($"\"sourceId\":\"{StandIn.AirPlay}\"", _slacmdr.Run(null, "-command", "127.0.0.1", "groups", "-getsourcelist").Output);
             Assert.Contains($"[INFO] Current source ID: {StandIn.Spotify}", _slacmdr.Run(null, "-command", "127.0.0.1", "groups", "-getnowplaying").Output);
             standIn.Requests();
-            var (_, output) = _slacmdr.Run(null, "-command", "127.0.0.1", "groups", "-mute");
+            var (code, output) = _slacmdr.Run(null, "-command", "127.0.0.1", "groups", "-mute");
             Assert.Contains("[ERROR] Unknown operation: -mute", output);
+            (code, output) = _slacmdr.Run(null, "-command");
+            Assert.Equal(0, code);
+            Assert.Contains("[ERROR] Unknown operation: \n", output);
             Assert.Empty(standIn.Requests());
         }
     }
