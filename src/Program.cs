@@ -58,13 +58,13 @@ namespace slacmdr
                 await AsyncConsoleWork("-runacomand", ip, ns, command);
                 return 0;
             }
-            else if ( args[0].ToString().ToLower() == "-discover")
+            else if ( args[0].ToLower() == "-discover")
             {
                 ConsoleHelper.WriteLineDebug("Discover Started");
                 await AsyncConsoleWork("-discover","","","");
                 return 0;
             }
-            else if ( args[0].ToString().ToLower() == "-connect" )
+            else if ( args[0].ToLower() == "-connect" )
             {
                 // -connect without exactly one IP argument returns 0 without doing anything.
                 if (args.Length == 2)
@@ -73,10 +73,10 @@ namespace slacmdr
                 }
                 return 0;
             }
-            else if ( (args.Length == 3)  && (args[2].ToString().ToLower() == "-play") )
+            else if ( (args.Length == 3)  && (args[2].ToLower() == "-play") )
             {
                 ConsoleHelper.WriteLine("play:");
-                await Program.OnPlay(args[0].ToString(), args[1].ToString());
+                await Program.OnPlay(args[0], args[1]);
                 return 0;
             }     
             else if ((args.Length == 1) && (args[0].ToLower() == "-command"))
@@ -87,38 +87,38 @@ namespace slacmdr
                 await AsyncConsoleWork("-runacomand", ip, ns, command);
                 return 0;
             }            
-            else if ( (args.Length == 3) && (args[2].ToString().ToLower() == "-pause") )
+            else if ( (args.Length == 3) && (args[2].ToLower() == "-pause") )
             {
                 ConsoleHelper.WriteLine("pause:");
-                await Program.OnPause(args[0].ToString(), args[1].ToString());
+                await Program.OnPause(args[0], args[1]);
                 return 0;
             }    
-            else if ( (args.Length == 3)  && (args[2].ToString().ToLower() == "-volup") )
+            else if ( (args.Length == 3)  && (args[2].ToLower() == "-volup") )
             {
                 ConsoleHelper.WriteLine("volup:");
-                await Program.OnVolUp(args[0].ToString(), args[1].ToString());
+                await Program.OnVolUp(args[0], args[1]);
                 return 0;
             }   
-            else if ( (args.Length == 3)  && (args[2].ToString().ToLower() == "-voldown")  )
+            else if ( (args.Length == 3)  && (args[2].ToLower() == "-voldown")  )
             {
                 ConsoleHelper.WriteLine("voldown:");
-                await Program.OnVolDown(args[0].ToString(), args[1].ToString());
+                await Program.OnVolDown(args[0], args[1]);
                 return 0;
             }    
-            else if ((args.Length == 3) && (args[2].ToString().ToLower() == "-getnowplaying"))
+            else if ((args.Length == 3) && (args[2].ToLower() == "-getnowplaying"))
             {
                 // Display now-playing
-                ConsoleHelper.WriteLineReturn(await Program.OnGetNowPlaying(args[0].ToString(), args[1].ToString()));
+                ConsoleHelper.WriteLineReturn(await Program.OnGetNowPlaying(args[0], args[1]));
                 return 0;
             }  
-            else if ( (args.Length == 3) && (args[2].ToString().ToLower() == "-getsourcelist") )
+            else if ( (args.Length == 3) && (args[2].ToLower() == "-getsourcelist") )
             {         
-                await Program.OnGetSourceList(args[0].ToString(), args[1].ToString());
+                await Program.OnGetSourceList(args[0], args[1]);
                 return 0;
             } 
-            else if ( (args.Length == 4) && (args[2].ToString().ToLower() == "-playsource") )
+            else if ( (args.Length == 4) && (args[2].ToLower() == "-playsource") )
             {
-                await Program.OnPlaySource(args[0].ToString(), args[1].ToString(), args[3].ToString());
+                await Program.OnPlaySource(args[0], args[1], args[3]);
                 return 0;
             } 
             else
@@ -473,7 +473,7 @@ namespace slacmdr
                 ConsoleHelper.WriteLineDebug($"[DEBUG] Raw sources response: {rawResponse}");
 
                 // Update local device-name map from sources DeviceIds
-                ConfigManager.UpdateDeviceNameMapFromSources((string)rawResponse);
+                ConfigManager.UpdateDeviceNameMapFromSources(rawResponse);
                 
                 // Parse the JSON response properly
                 try
@@ -533,7 +533,7 @@ namespace slacmdr
                 ConsoleHelper.WriteLineHttp($"[HTTP][GET] Getting raw sources from: {client.BaseUri}{sourceListEndpoint}");
                 string rawResponse = await client.Resource(sourceListEndpoint).Get();
                 ConsoleHelper.WriteLineDebug($"[DEBUG] Raw sources JSON length: {rawResponse?.Length ?? 0}");
-                ConfigManager.UpdateDeviceNameMapFromSources((string)rawResponse);
+                ConfigManager.UpdateDeviceNameMapFromSources(rawResponse);
                 return rawResponse;
             }
             catch (Exception e)
