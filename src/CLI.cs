@@ -39,10 +39,9 @@ namespace slacmdr
                     return;
                 }
 
-                string cmn;
                 // Input arrives lower-cased from GetInput, so every case label below must be
                 // written in lower case. Mixed-case labels would never match.
-                switch (cmn = input.Split(" ")[0])
+                switch (input.Split(" ")[0])
                 {
                     case "alias": case "a": // CLI command aliases
                         CLIHelp();

@@ -15,13 +15,7 @@ namespace slacmdr
         /// </summary>
         public static string Rstr(string original, int numberCharacters)
         {
-            string inputString = original;
-            int charactersFromEnd = numberCharacters;
-
-            int inputStringLength = inputString.Length;
-            int startIndex = inputStringLength - charactersFromEnd;
-            int length = inputStringLength - startIndex;
-            return inputString.Substring(startIndex, length);
+            return original.Substring(original.Length - numberCharacters, numberCharacters);
         }
 
         public class Device
@@ -219,8 +213,7 @@ namespace slacmdr
                 else
                 {
                     Console.WriteLine($"[HTTP][GET] Sending GET to: {RNS}{StringToPost}");
-                    var response = await restClient.Resource(RNS + StringToPost).Get();
-                    Response = response;
+                    Response = await restClient.Resource(RNS + StringToPost).Get();
                     Console.WriteLine($"[HTTP][GET] Response: {Response}");
                 }
             }
@@ -239,9 +232,8 @@ namespace slacmdr
                     // body came back empty.
                     if (string.IsNullOrEmpty(Response))
                     {
-                        var response = await restClient
+                        Response = await restClient
                             .Resource(RNS + "/current/sources/current").Get();
-                        Response = response;
                     }
 
                     Console.WriteLine($"[DEBUG] Current source state: {Response}");

@@ -345,17 +345,12 @@ namespace slacmdr
 
         /// <summary>
         /// Returns the last numberCharacters characters of original. For example, "abcdef" with 3
-        /// gives charfr 3, length 3 and the result "def". If original is shorter than
-        /// numberCharacters, charfr goes negative and Substring throws.
+        /// gives the start index 3 and the result "def". If original is shorter than
+        /// numberCharacters, the start index goes negative and Substring throws.
         /// </summary>
         public static string Rstr(string original, int numberCharacters)
         {
-            string tstr = original;
-            int stringLen = numberCharacters;
-            int tlen = tstr.Length;
-            int charfr = tlen - stringLen;
-            string result = tstr.Substring(charfr, (charfr + stringLen) - charfr);
-            return result;
+            return original.Substring(original.Length - numberCharacters, numberCharacters);
         }
 
 
